@@ -88,7 +88,10 @@ namespace 电机控制软件
 
 		public static Modbus._typedef_disp Display;
 
-		public static Modbus.PARAM_T g_Param;
+		public static Modbus.PARAM_T g_Param = new Modbus.PARAM_T
+		{
+			M = new Modbus._typedef_para[5]
+		};
 
 		public static Modbus._typedef_state g_State;
 
