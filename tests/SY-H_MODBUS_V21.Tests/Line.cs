@@ -10,7 +10,7 @@ using 电机控制软件;
 namespace SY_H_MODBUS_V21.Tests
 {
 	// A serial line that socat makes in a temporary folder. Modbus is joined on one end as the example joins it; on the
-	// other end runs the stand-in, or, where a test passes `device`, the test itself answers each request with device(request).
+	// other end runs the stand-in, or, with `testOnFarEnd`, the test itself answers each request with Device(request).
 	public class Line : IDisposable
 	{
 		public readonly Supply Supply = new Supply();
@@ -25,7 +25,7 @@ namespace SY_H_MODBUS_V21.Tests
 
 		private readonly SerialPort far = null;
 
-		private readonly Func<byte[], byte[]> device;
+		public Func<byte[], byte[]> Device;
 
 		private readonly SerialDataReceivedEventHandler received = (s, e) => Modbus.MBDataReceive();
 
@@ -35,15 +35,15 @@ namespace SY_H_MODBUS_V21.Tests
 			ThreadPool.SetMinThreads(16, 16);
 		}
 
-		public Line(Func<byte[], byte[]> device = null)
+		public Line(bool testOnFarEnd = false)
 		{
 			this.socat = Process.Start("socat", $"pty,raw,echo=0,link={this.dir}/psu pty,raw,echo=0,link={this.dir}/host");
 			while (!File.Exists(this.dir + "/psu") || !File.Exists(this.dir + "/host"))
 			{
 				Thread.Sleep(10);
 			}
-			this.device = device;
-			if (device == null)
+			this.Device = this.Supply.Answer;
+			if (!testOnFarEnd)
 			{
 				this.Supply.Open(this.dir + "/psu");
 			}
@@ -76,7 +76,7 @@ namespace SY_H_MODBUS_V21.Tests
 					byte[] f = new byte[20];
 					this.far.Read(f, 0, 20);
 					this.Sent.Add(f[2]);
-					byte[] r = this.device(f);
+					byte[] r = this.Device(f);
 					if (r != null)
 					{
 						this.far.Write(r, 0, r.Length);

@@ -12,25 +12,25 @@ namespace SY_H_MODBUS_V21.Tests
 		[Fact]
 		public void BadRepliesAreDroppedAndAGoodOneIsTaken()
 		{
-			Supply supply = new Supply { OnOff = 1 };
-			Func<byte[], byte[]> reply = null;
+			using Line line = new Line(true);
+			Supply supply = line.Supply;
+			supply.OnOff = 1;
 			Func<byte[], byte[]>[] bad = new Func<byte[], byte[]>[]
 			{
 				f => { byte[] r = supply.Answer(f); r[0]++; r[19]++; return r; },
 				f => { byte[] r = supply.Answer(f); Array.Resize(ref r, 21); return r; },
 				f => { byte[] r = supply.Answer(f); r[19]++; return r; }
 			};
-			using Line line = new Line(f => reply(f));
 			Modbus.MBAddRepeatCmd(Modbus.MB_READ_STATE);
 			Modbus.g_State.Onoff = 0;
 			foreach (Func<byte[], byte[]> b in bad)
 			{
-				reply = b;
+				line.Device = b;
 				int n = line.Sent.Count;
 				Assert.True(line.Poll(code => { Assert.Equal(0, code); return line.Sent.Count > n + 1; }));
 			}
 			Assert.Equal(0, Modbus.g_State.Onoff);
-			reply = supply.Answer;
+			line.Device = supply.Answer;
 			Assert.True(line.Until(Modbus.MB_READ_STATE));
 			Assert.Equal(1, Modbus.g_State.Onoff);
 		}
@@ -38,7 +38,7 @@ namespace SY_H_MODBUS_V21.Tests
 		[Fact]
 		public void UnansweredCommandIsSentFiveTimesThenDropped()
 		{
-			using Line line = new Line(new Supply().Answer);
+			using Line line = new Line(true);
 			Modbus.MBAddRepeatCmd(Modbus.MB_READ_STATE);
 			// The supply does not answer 36.
 			Modbus.MBAddCmd(Modbus.MB_READ_INFO);
@@ -50,7 +50,7 @@ namespace SY_H_MODBUS_V21.Tests
 		[Fact]
 		public void UnknownRepeatCodeIsRefusedAndClearedQueuesSendNothing()
 		{
-			using Line line = new Line(new Supply().Answer);
+			using Line line = new Line(true);
 			Modbus.MBAddRepeatCmd(Modbus.MB_WRITE_DISPLAY);
 			Modbus.MBAddRepeatCmd(Modbus.MB_READ_STATE);
 			Assert.True(line.Until(Modbus.MB_READ_STATE));
@@ -66,7 +66,7 @@ namespace SY_H_MODBUS_V21.Tests
 		[Fact]
 		public void LockedSchedulingSendsNothingUntilUnlocked()
 		{
-			using Line line = new Line(new Supply().Answer);
+			using Line line = new Line(true);
 			Modbus.MBAddRepeatCmd(Modbus.MB_READ_STATE);
 			Modbus.SciSchedulingLock();
 			Assert.False(line.Poll(code => code != 0 || line.Sent.Count > 0, 2));
