@@ -553,6 +553,7 @@ namespace 电机控制软件
 			{
 				if (sci.cmd[i].command == 0)
 				{
+					if (i == sci.index) sci.count = 0;
 					sci.cmd[i].command = cmd;
 					sci.cmd[i].res = 0;
 					break;
@@ -694,6 +695,7 @@ namespace 电机控制软件
 				flag = (Modbus.buffLen > 120);
 				if (flag)
 				{
+					Modbus.comm.Read(new byte[Modbus.buffLen], 0, Modbus.buffLen);
 					Modbus.SciSchedulingUnlock();
 				}
 				else

@@ -66,6 +66,9 @@ namespace SY_H_MODBUS_V21.Tests
 		public void RemoteZeroAndResetAreAcknowledgedAndHeld()
 		{
 			using Line line = new Line();
+			// A one-shot queued after five idle rounds (80 calls) is still sent.
+			int calls = 0;
+			line.Poll(code => ++calls == 80);
 			Modbus.g_State.writeremote = 1;
 			Modbus.MBAddCmd(Modbus.MB_WRITE_MODE);
 			Assert.True(line.Until(Modbus.MB_WRITE_MODE));

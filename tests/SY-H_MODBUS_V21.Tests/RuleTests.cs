@@ -19,7 +19,9 @@ namespace SY_H_MODBUS_V21.Tests
 			{
 				f => { byte[] r = supply.Answer(f); r[0]++; r[19]++; return r; },
 				f => { byte[] r = supply.Answer(f); Array.Resize(ref r, 21); return r; },
-				f => { byte[] r = supply.Answer(f); r[19]++; return r; }
+				f => { byte[] r = supply.Answer(f); r[19]++; return r; },
+				// More than 120 bytes of noise on the line.
+				f => new byte[121]
 			};
 			Modbus.MBAddRepeatCmd(Modbus.MB_READ_STATE);
 			Modbus.g_State.Onoff = 0;
