@@ -282,7 +282,7 @@ namespace 电机控制软件
 			return result;
 		}
 
-		private static byte[] SendTrainCyclostyle(byte node, byte[] data, byte cmd)
+		private static byte[] SendFramePack(byte node, byte[] data, byte cmd)
 		{
 			byte b = 0;
 			byte[] array = new byte[20];
@@ -303,14 +303,14 @@ namespace 电机控制软件
 			{
 			case 32:
 				array[0] = Modbus.g_State.writeremote;
-				result = Modbus.SendTrainCyclostyle(node, array, cmd.command);
+				result = Modbus.SendFramePack(node, array, cmd.command);
 				break;
 			case 33:
 			case 38:
 				break;
 			case 34:
 				array[0] = Modbus.g_State.writeonOff;
-				result = Modbus.SendTrainCyclostyle(node, array, cmd.command);
+				result = Modbus.SendFramePack(node, array, cmd.command);
 				break;
 			case 35:
 			case 36:
@@ -324,11 +324,11 @@ namespace 电机控制软件
             case 49:
             case 51:
             case 53:
-				result = Modbus.SendTrainCyclostyle(node, array, cmd.command);
+				result = Modbus.SendFramePack(node, array, cmd.command);
 				break;
 			case 40:
                 array[0] = Modbus.g_State.M;
-				result = Modbus.SendTrainCyclostyle(node, array, cmd.command);
+				result = Modbus.SendFramePack(node, array, cmd.command);
 				break;
 			case 44:
 				array[0] = (byte)(Modbus.Display.OVP >> 8);
@@ -343,7 +343,7 @@ namespace 电机控制软件
 				array[9] = (byte)(Modbus.Display.T >> 16 & 255);
 				array[10] = (byte)(Modbus.Display.T >> 8 & 255);
 				array[11] = (byte)(Modbus.Display.T & 255);
-				result = Modbus.SendTrainCyclostyle(node, array, cmd.command);
+				result = Modbus.SendFramePack(node, array, cmd.command);
 				break;
 			case 46:
 				array[0] = (byte)(Modbus.g_Param.M[0].OVP >> 8);
@@ -354,7 +354,7 @@ namespace 电机控制软件
 				array[5] = (byte)(Modbus.g_Param.M[0].Vset & 255);
 				array[6] = (byte)(Modbus.g_Param.M[0].Iset >> 8);
 				array[7] = (byte)(Modbus.g_Param.M[0].Iset & 255);
-				result = Modbus.SendTrainCyclostyle(node, array, cmd.command);
+				result = Modbus.SendFramePack(node, array, cmd.command);
 				break;
 			case 48:
 				array[0] = (byte)(Modbus.g_Param.M[1].OVP >> 8);
@@ -365,7 +365,7 @@ namespace 电机控制软件
 				array[5] = (byte)(Modbus.g_Param.M[1].Vset & 255);
 				array[6] = (byte)(Modbus.g_Param.M[1].Iset >> 8);
 				array[7] = (byte)(Modbus.g_Param.M[1].Iset & 255);
-				result = Modbus.SendTrainCyclostyle(node, array, cmd.command);
+				result = Modbus.SendFramePack(node, array, cmd.command);
 				break;
 			case 50:
 				array[0] = (byte)(Modbus.g_Param.M[2].OVP >> 8);
@@ -376,7 +376,7 @@ namespace 电机控制软件
 				array[5] = (byte)(Modbus.g_Param.M[2].Vset & 255);
 				array[6] = (byte)(Modbus.g_Param.M[2].Iset >> 8);
 				array[7] = (byte)(Modbus.g_Param.M[2].Iset & 255);
-				result = Modbus.SendTrainCyclostyle(node, array, cmd.command);
+				result = Modbus.SendFramePack(node, array, cmd.command);
 				break;
 			case 52:
 				array[0] = (byte)(Modbus.g_Param.M[3].OVP >> 8);
@@ -387,7 +387,7 @@ namespace 电机控制软件
 				array[5] = (byte)(Modbus.g_Param.M[3].Vset & 255);
 				array[6] = (byte)(Modbus.g_Param.M[3].Iset >> 8);
 				array[7] = (byte)(Modbus.g_Param.M[3].Iset & 255);
-				result = Modbus.SendTrainCyclostyle(node, array, cmd.command);
+				result = Modbus.SendFramePack(node, array, cmd.command);
 				break;
 			case 54:
 				array[0] = (byte)(Modbus.g_Param.M[4].OVP >> 8);
@@ -398,18 +398,18 @@ namespace 电机控制软件
 				array[5] = (byte)(Modbus.g_Param.M[4].Vset & 255);
 				array[6] = (byte)(Modbus.g_Param.M[4].Iset >> 8);
 				array[7] = (byte)(Modbus.g_Param.M[4].Iset & 255);
-				result = Modbus.SendTrainCyclostyle(node, array, cmd.command);
+				result = Modbus.SendFramePack(node, array, cmd.command);
 				break;
 			default:
 				if (cmd.command == 96)
 				{
 					array[0] = 1;
-					result = Modbus.SendTrainCyclostyle(node, array, cmd.command);
+					result = Modbus.SendFramePack(node, array, cmd.command);
 				}
 				else if (cmd.command == 97)
 				{
 					array[0] = 1;
-					result = Modbus.SendTrainCyclostyle(node, array, cmd.command);
+					result = Modbus.SendFramePack(node, array, cmd.command);
 				}
 				break;
 			}
@@ -575,7 +575,7 @@ namespace 电机控制软件
 			}
 		}
 
-		private static void SciJumbNext(ref Modbus.MBSci sci)
+		private static void SciJumpNext(ref Modbus.MBSci sci)
 		{
 			if (sci.index >= sci.rtCount)
 			{
@@ -619,7 +619,7 @@ namespace 电机控制软件
 				{
 					sci.count = 0;
 					rBuf = null;
-					SciJumbNext(ref sci);
+					Modbus.SciJumpNext(ref sci);
 				}
 				wBuf = Modbus.SendPduPack(Modbus.gNode, sci.cmd[sci.index]);
 				sci.count++;
