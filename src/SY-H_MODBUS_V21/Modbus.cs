@@ -65,7 +65,7 @@ namespace 电机控制软件
 
 		private static volatile bool sciLock = false;
 
-		private static volatile byte[] buff = new byte[120];
+		private static volatile byte[] buff = new byte[Modbus.MB_MAX_LENGTH];
 
 		private static volatile int buffLen = 0;
 
@@ -75,9 +75,9 @@ namespace 电机控制软件
 
 		public static Modbus.MBSci gMBSci = new Modbus.MBSci
 		{
-			cmd = new Modbus.MBCmd[15],
+			cmd = new Modbus.MBCmd[Modbus.MB_SCI_MAX_COUNT],
 			index = 0,
-			maxRepeatCount = 5,
+			maxRepeatCount = Modbus.MB_MAX_REPEAT_COUNT,
 			rtCount = 0,
 			count = 0
 		};
@@ -549,7 +549,7 @@ namespace 电机控制软件
 
 		private static void SciAddCmd(ref Modbus.MBSci sci, byte cmd)
 		{
-			for (int i = sci.rtCount; i < 15; i++)
+			for (int i = sci.rtCount; i < Modbus.MB_SCI_MAX_COUNT; i++)
 			{
 				if (sci.cmd[i].command == 0)
 				{
@@ -568,7 +568,7 @@ namespace 电机控制软件
 
 		private static void SciClearCmd(ref Modbus.MBSci sci)
 		{
-			for (int i = sci.rtCount; i < 15; i++)
+			for (int i = sci.rtCount; i < Modbus.MB_SCI_MAX_COUNT; i++)
 			{
 				sci.cmd[i].command = 0;
 				sci.cmd[i].res = 0;
@@ -584,7 +584,7 @@ namespace 电机控制软件
 			do
 			{
 				sci.index++;
-				bool flag = sci.index >= 15;
+				bool flag = sci.index >= Modbus.MB_SCI_MAX_COUNT;
 				if (flag)
 				{
 					sci.index = 0;
@@ -692,7 +692,7 @@ namespace 电机控制软件
 				Modbus.SciSchedulingLock();
 				System.Threading.Thread.Sleep(20);
 				Modbus.buffLen = Modbus.comm.BytesToRead;
-				flag = (Modbus.buffLen > 120);
+				flag = (Modbus.buffLen > Modbus.MB_MAX_LENGTH);
 				if (flag)
 				{
 					Modbus.comm.Read(new byte[Modbus.buffLen], 0, Modbus.buffLen);
