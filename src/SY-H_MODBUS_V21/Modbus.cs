@@ -232,14 +232,12 @@ namespace 电机控制软件
 
 		private static byte BCC_CheckSum(byte[] buf, int len)
 		{
-			byte b = 0;
 			int num = 0;
 			for (int i = 0; i < len; i++)
 			{
-				num += (int)buf[i];
+				num += buf[i];
 			}
-            b = (byte)(num % 256);
-			return b;
+			return (byte)(num % 256);
 		}
 
 		private static object GetAddressValue(byte cmd)
@@ -247,7 +245,7 @@ namespace 电机控制软件
 			int i = 0;
 			while (i < Modbus.MBDataTable.Length)
 			{
-				if (Modbus.MBDataTable[i].cmd == (int)cmd)
+				if (Modbus.MBDataTable[i].cmd == cmd)
 				{
 					return Modbus.MBDataTable[i].cmd;
 				}
@@ -261,7 +259,7 @@ namespace 电机控制软件
 			int i = 0;
 			while (i < Modbus.MBDataTable.Length)
 			{
-				if (Modbus.MBDataTable[i].cmd == (int)cmd)
+				if (Modbus.MBDataTable[i].cmd == cmd)
 				{
 					Array.Copy(data, Modbus.MBDataTable[i].ob, 20);
 					return true;
@@ -276,22 +274,19 @@ namespace 电机控制软件
 			int num = 0;
 			for (int i = 0; i < length; i++)
 			{
-				num = (num + (int)bs[i]) % 65535;
+				num = (num + bs[i]) % 65535;
 			}
-			byte result = (byte)(num & 255);
-			return result;
+			return (byte)(num & 255);
 		}
 
 		private static byte[] SendFramePack(byte node, byte[] data, byte cmd)
 		{
-			byte b = 0;
 			byte[] array = new byte[20];
 			array[0] = node;
 			array[1] = Modbus.g_Param.Address;
 			array[2] = cmd;
 			Array.Copy(data, 0, array, 3, 16);
-			b = Modbus.BCC_CheckSum(array, 19);
-			array[19] = b;
+			array[19] = Modbus.BCC_CheckSum(array, 19);
 			return array;
 		}
 
