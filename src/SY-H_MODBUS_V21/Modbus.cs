@@ -579,12 +579,10 @@ namespace 电机控制软件
 			do
 			{
 				sci.index++;
-				bool flag = sci.index >= Modbus.MB_SCI_MAX_COUNT;
-				if (flag)
+				if (sci.index >= Modbus.MB_SCI_MAX_COUNT)
 				{
 					sci.index = 0;
-					flag = (sci.rtCount == 0);
-					if (flag)
+					if (sci.rtCount == 0)
 					{
 						break;
 					}
@@ -606,11 +604,9 @@ namespace 电机控制软件
 
 		private static void SciScheduling(ref Modbus.MBSci sci, ref byte[] rBuf, ref byte[] wBuf)
 		{
-			bool flag = Modbus.sciLock;
-			if (!flag)
+			if (!Modbus.sciLock)
 			{
-				flag = (sci.cmd[sci.index].res == 0 && sci.count < sci.maxRepeatCount);
-				if (!flag)
+				if (sci.cmd[sci.index].res != 0 || sci.count >= sci.maxRepeatCount)
 				{
 					sci.count = 0;
 					rBuf = null;
@@ -624,12 +620,10 @@ namespace 电机控制软件
 		private static byte MBQuickRefresh()
 		{
 			byte result = 0;
-			bool flag = Modbus.rBuff != null;
-			if (flag)
+			if (Modbus.rBuff != null)
 			{
 				Modbus.SciSchedulingLock();
-				flag = Modbus.ReceiveDataProcess(Modbus.rBuff, Modbus.gMBSci.cmd[Modbus.gMBSci.index].command);
-				if (flag)
+				if (Modbus.ReceiveDataProcess(Modbus.rBuff, Modbus.gMBSci.cmd[Modbus.gMBSci.index].command))
 				{
 					Modbus.gMBSci.cmd[Modbus.gMBSci.index].res = 1;
 					result = Modbus.gMBSci.cmd[Modbus.gMBSci.index].command;
@@ -658,8 +652,7 @@ namespace 电机控制软件
 
 		public static void MBAddRepeatCmd(byte cmd)
 		{
-			bool flag = Modbus.GetAddressValue(cmd) == null;
-			if (!flag)
+			if (Modbus.GetAddressValue(cmd) != null)
 			{
 				Modbus.SciAddRepeatCmd(ref Modbus.gMBSci, cmd);
 			}
@@ -681,14 +674,12 @@ namespace 电机控制软件
 
 		public static void MBDataReceive()
 		{
-			bool flag = Modbus.comm == null;
-			if (!flag)
+			if (Modbus.comm != null)
 			{
 				Modbus.SciSchedulingLock();
 				System.Threading.Thread.Sleep(20);
 				Modbus.buffLen = Modbus.comm.BytesToRead;
-				flag = (Modbus.buffLen > Modbus.MB_MAX_LENGTH);
-				if (flag)
+				if (Modbus.buffLen > Modbus.MB_MAX_LENGTH)
 				{
 					Modbus.comm.Read(new byte[Modbus.buffLen], 0, Modbus.buffLen);
 					Modbus.SciSchedulingUnlock();
@@ -696,11 +687,9 @@ namespace 电机控制软件
 				else
 				{
 					Modbus.comm.Read(Modbus.buff, 0, Modbus.buffLen);
-					flag = (Modbus.buff[0] != Modbus.gNode || Modbus.buffLen != 20);
-					if (!flag)
+					if (Modbus.buff[0] == Modbus.gNode && Modbus.buffLen == 20)
 					{
-						flag = (Modbus.SumCheck(Modbus.buff, Modbus.buffLen - 1) == Modbus.buff[19]);
-						if (flag)
+						if (Modbus.SumCheck(Modbus.buff, Modbus.buffLen - 1) == Modbus.buff[19])
 						{
 							Modbus.rBuff = new byte[Modbus.buffLen];
 							Array.Copy(Modbus.buff, Modbus.rBuff, Modbus.buffLen);
@@ -713,22 +702,20 @@ namespace 电机控制软件
 
 		public static int MBRefresh()
 		{
-			bool flag = Modbus.sciLock;
 			int result;
-			if (flag)
+			if (Modbus.sciLock)
 			{
 				result = 0;
 			}
 			else
 			{
 				Modbus.mbRefreshTime++;
-				flag = (Modbus.mbRefreshTime > 15);
-				if (flag)
+				if (Modbus.mbRefreshTime > 15)
 				{
 					Modbus.mbRefreshTime = 0;
 					Modbus.MBSchedRefresh();
 				}
-				result = (int)Modbus.MBQuickRefresh();
+				result = Modbus.MBQuickRefresh();
 			}
 			return result;
 		}
