@@ -427,15 +427,15 @@ namespace 电机控制软件
 				result = true;
 				switch (buff[2])
 				{
-				case 35:
+				case Modbus.MB_READ_STATE:
 					Modbus.g_State.Onoff = buff[3];
 					Modbus.g_State.CV_CC = buff[4];
 					Modbus.g_State.Fault_State = buff[5];
 					break;
-				case 39:
+				case Modbus.MB_READ_M:
 					Modbus.g_State.M = buff[3];
 					break;
-				case 41:
+				case Modbus.MB_READ_DISPLAY1:
 					Modbus.Display.Vin = (ushort)buff[3];
 					Modbus.Display.Vin = (ushort)((int)(Modbus.Display.Vin << 8) + buff[4]);
 					Modbus.Display.Vout = (ushort)buff[5];
@@ -444,7 +444,7 @@ namespace 电机控制软件
 					Modbus.Display.Iout = (ushort)((int)(Modbus.Display.Iout << 8) + buff[8]);
 					Modbus.Display.W = (uint)((uint)(buff[9] << 24) + (buff[10] << 16) + (buff[11] << 8) + (int)buff[12]);
 					break;
-				case 43:
+				case Modbus.MB_READ_DISPLAY3:
 					Modbus.Display.OVP = (ushort)buff[3];
 					Modbus.Display.OVP = (ushort)((int)(Modbus.Display.OVP << 8) + buff[4]);
 					Modbus.Display.OCP = (ushort)buff[5];
@@ -457,7 +457,7 @@ namespace 电机控制软件
 					Modbus.g_Param.V_Low = (ushort)buff[15];
 					Modbus.g_Param.V_Low = (ushort)((int)(Modbus.g_Param.V_Low << 8) + buff[16]);
 					break;
-				case 45:
+				case Modbus.MB_READ_M0:
 					Modbus.g_Param.M[0].OVP = (ushort)buff[3];
 					Modbus.g_Param.M[0].OVP = (ushort)((int)(Modbus.g_Param.M[0].OVP << 8) + buff[4]);
 					Modbus.g_Param.M[0].OCP = (ushort)buff[5];
@@ -467,7 +467,7 @@ namespace 电机控制软件
 					Modbus.g_Param.M[0].Iset = (ushort)buff[9];
 					Modbus.g_Param.M[0].Iset = (ushort)((int)(Modbus.g_Param.M[0].Iset << 8) + buff[10]);
 					break;
-				case 47:
+				case Modbus.MB_READ_M1:
 					Modbus.g_Param.M[1].OVP = (ushort)buff[3];
 					Modbus.g_Param.M[1].OVP = (ushort)((int)(Modbus.g_Param.M[1].OVP << 8) + buff[4]);
 					Modbus.g_Param.M[1].OCP = (ushort)buff[5];
@@ -477,7 +477,7 @@ namespace 电机控制软件
 					Modbus.g_Param.M[1].Iset = (ushort)buff[9];
 					Modbus.g_Param.M[1].Iset = (ushort)((int)(Modbus.g_Param.M[1].Iset << 8) + buff[10]);
 					break;
-				case 49:
+				case Modbus.MB_READ_M2:
 					Modbus.g_Param.M[2].OVP = (ushort)buff[3];
 					Modbus.g_Param.M[2].OVP = (ushort)((int)(Modbus.g_Param.M[2].OVP << 8) + buff[4]);
 					Modbus.g_Param.M[2].OCP = (ushort)buff[5];
@@ -487,7 +487,7 @@ namespace 电机控制软件
 					Modbus.g_Param.M[2].Iset = (ushort)buff[9];
 					Modbus.g_Param.M[2].Iset = (ushort)((int)(Modbus.g_Param.M[2].Iset << 8) + buff[10]);
 					break;
-				case 51:
+				case Modbus.MB_READ_M3:
 					Modbus.g_Param.M[3].OVP = (ushort)buff[3];
 					Modbus.g_Param.M[3].OVP = (ushort)((int)(Modbus.g_Param.M[3].OVP << 8) + buff[4]);
 					Modbus.g_Param.M[3].OCP = (ushort)buff[5];
@@ -497,7 +497,7 @@ namespace 电机控制软件
 					Modbus.g_Param.M[3].Iset = (ushort)buff[9];
 					Modbus.g_Param.M[3].Iset = (ushort)((int)(Modbus.g_Param.M[3].Iset << 8) + buff[10]);
 					break;
-				case 53:
+				case Modbus.MB_READ_M4:
 					Modbus.g_Param.M[4].OVP = (ushort)buff[3];
 					Modbus.g_Param.M[4].OVP = (ushort)((int)(Modbus.g_Param.M[4].OVP << 8) + buff[4]);
 					Modbus.g_Param.M[4].OCP = (ushort)buff[5];
