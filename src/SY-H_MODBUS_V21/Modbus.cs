@@ -316,13 +316,13 @@ namespace 电机控制软件
 			case 43:
 			case 45:
 			case 47:
-            case 49:
-            case 51:
-            case 53:
+			case 49:
+			case 51:
+			case 53:
 				result = Modbus.SendFramePack(node, array, cmd.command);
 				break;
 			case 40:
-                array[0] = Modbus.g_State.M;
+				array[0] = Modbus.g_State.M;
 				result = Modbus.SendFramePack(node, array, cmd.command);
 				break;
 			case 44:
